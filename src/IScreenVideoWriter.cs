@@ -1,0 +1,12 @@
+using System;
+using System.Drawing;
+
+namespace CaptureToText
+{
+    internal interface IScreenVideoWriter : IDisposable
+    {
+        void AddFrame(Bitmap source);
+        int FrameCount { get; }
+        bool LimitReached { get; }
+    }
+}

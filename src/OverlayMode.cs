@@ -1,0 +1,4 @@
+namespace CaptureToText
+{
+    internal enum OverlayMode { Markup, TextExtract }
+}
