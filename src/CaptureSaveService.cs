@@ -96,7 +96,7 @@ namespace CaptureToText
                 Button btnBrowse = new Button { Text = I18n.T("btn_browse"), Left = 402, Top = 36, Width = 100, Height = UiTheme.BtnH, Anchor = AnchorStyles.Top | AnchorStyles.Right };
                 Label lblHint = new Label { Left = 14, Top = 72, Width = 490, Height = 36, ForeColor = Color.DimGray, Font = UiTheme.Hint, Text = I18n.T("save_folder_hint"), AutoSize = false };
                 Button btnOpen = new Button { Text = I18n.T("btn_open_folder"), Left = 14, Top = 120, Width = 88, Height = UiTheme.BtnH };
-                Button btnOk = new Button { Text = I18n.T(""), Left = 316, Top = 120, Width = 88, Height = UiTheme.BtnH };
+                Button btnOk = new Button { Text = I18n.T("btn_ok"), Left = 316, Top = 120, Width = 88, Height = UiTheme.BtnH };
                 Button btnCancel = new Button { Text = I18n.T("btn_cancel"), Left = 414, Top = 120, Width = 88, Height = UiTheme.BtnH, DialogResult = DialogResult.Cancel };
                 form.CancelButton = btnCancel;
                 form.AcceptButton = btnOk;

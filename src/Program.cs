@@ -9,6 +9,58 @@ using System.Windows.Forms;
 
 namespace CaptureToText
 {
+    static class Program
+    {
+        private static readonly object LogLock = new object();
+
+        /// <summary>%LocalAppData%\CaptureToText, created.</summary>
+        public static string AppDataDir
+        {
+            get
+            {
+                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CaptureToText");
+                Directory.CreateDirectory(d);
+                return d;
+            }
+        }
+
+        public static void Log(string message)
+        {
+            try
+            {
+                lock (LogLock)
+                    File.AppendAllText(Path.Combine(AppDataDir, "log.txt"),
+                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + message + Environment.NewLine);
+            }
+            catch { }
+        }
+
+        [STAThread]
+        static void Main(string[] args)
+        {
+            string command = args != null && args.Length > 0 ? args[0] : null;
+            using (SingleInstanceCoordinator single = new SingleInstanceCoordinator())
+            {
+                if (!single.IsPrimary)
+                {
+                    single.Forward(command ?? "activate");
+                    return;
+                }
+                AppSettings.Load();
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Log("start " + ResponsiveLayout.Describe());
+                MainForm main = new MainForm(command);
+                single.Start(c =>
+                {
+                    try { main.BeginInvoke(new Action(() => main.RunCommand(c))); }
+                    catch (Exception ex) { Log("forwarded command: " + ex.Message); }
+                });
+                Application.Run(main);
+            }
+        }
+    }
+
     static class QuickShareService
     {
         public enum AspectPreset { Original, Story916, Square11, Wide169 }

@@ -89,7 +89,7 @@ namespace CaptureToText
 
                 var ok = new Button
                 {
-                    Text = I18n.T(""),
+                    Text = I18n.T("btn_ok"),
                     Left = 260,
                     Top = 96,
                     Width = 86,
