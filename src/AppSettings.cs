@@ -55,6 +55,7 @@ namespace CaptureToText
         /// <summary>Hard cap for the action recorder, clamped through <see cref="RecordBudget"/>.</summary>
         public static int RecordMaxMinutes = 15;
         public static string StudioProductUrl = "https://products.example/studio/";
+        public const string VersionDisplayShort = "1.20.32";
         public static readonly List<SnsTarget> SnsTargets = DefaultSns();
 
         public static List<SnsTarget> DefaultSns()

@@ -35,6 +35,7 @@ namespace CaptureToText
             AddButton("main_history", delegate { ShareService.OpenShell(HistoryService.Folder); });
             AddButton("main_edit_text", delegate { TextEditorService.OpenLast(); });
             AddButton("tray_f6_share_916", delegate { RunCommand("share"); });
+            AddButton("main_file_ocr", ActionFileOcr);
 
             _log = new TextBox
             {
@@ -143,6 +144,23 @@ namespace CaptureToText
                 if (dlg.ShowDialog(Visible ? this : null) == DialogResult.OK || dlg.Applied)
                     RegisterHotkeys();
             }
+        }
+
+        /// <summary>Asks for an image file; null when cancelled.</summary>
+        private string PickImageFile()
+        {
+            using (OpenFileDialog dlg = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif|*.*|*.*" })
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
+        }
+
+        private void ActionFileOcr()
+        {
+            string path = PickImageFile();
+            if (path == null) return;
+            using (Image img = Image.FromFile(path))
+            using (Bitmap bmp = new Bitmap(img))
+                OcrEditForm.ShowForBitmap(this, bmp);
+            AppendLog(I18n.T("main_file_ocr") + ": " + path);
         }
 
         /// <summary>Hotkey settings whose action this window performs, by action name.</summary>

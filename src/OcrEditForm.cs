@@ -117,7 +117,7 @@ namespace CaptureToText
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            if (m.Msg == MonitorLayout.WM_DPICHANGED)
+            if (m.Msg == ResponsiveLayout.WM_DPICHANGED)
             {
                 try
                 {
