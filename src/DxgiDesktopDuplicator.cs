@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Tesseract;
-using Windows.Globalization;
 
 namespace CaptureToText
 {

@@ -100,7 +100,8 @@ namespace CaptureToText
                 }
                 region = sel.Selected;
             }
-            return CaptureRectGif(owner, region, preset);
+            using (var hud = new GifRecHudForm(region, preset))
+                return CaptureRectGif(owner, region, preset, hud);
         }
 
         public static string CaptureRectGif(Form owner, Rectangle region, GifPreset preset)

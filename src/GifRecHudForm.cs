@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace CaptureToText
 {
     /// <summary>HUD centered above the recording region (dark, red text, topmost, never takes focus).</summary>
-    internal sealed class GifRecHudForm : Form
+    internal sealed class GifRecHudForm : Form, IGifRecordingChrome
     {
         private readonly Label _lbl;
         private readonly GifPreset _preset;
@@ -56,6 +56,22 @@ namespace CaptureToText
                 cp.ExStyle |= WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST;
                 return cp;
             }
+        }
+
+        public void BeginGifRecording(GifPreset preset)
+        {
+            Show();
+            Application.DoEvents();
+        }
+
+        public void UpdateGifProgress(int current, int total, GifPreset preset)
+        {
+            UpdateProgress(current, total);
+        }
+
+        public void EndGifRecording()
+        {
+            Close();
         }
 
         public void UpdateProgress(int current, int total)

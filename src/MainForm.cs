@@ -36,6 +36,7 @@ namespace CaptureToText
             AddButton("main_edit_text", delegate { TextEditorService.OpenLast(); });
             AddButton("tray_f6_share_916", delegate { RunCommand("share"); });
             AddButton("main_file_ocr", ActionFileOcr);
+            AddButton("tray_gif_region", delegate { RunCommand("gif"); });
 
             _log = new TextBox
             {
@@ -121,6 +122,14 @@ namespace CaptureToText
                         QuickShareService.QuickShareLatest(this, QuickShareService.AspectPreset.Story916);
                         if (QuickShareService.LastSharedPath != null) AppendLog(QuickShareService.LastSharedPath);
                         break;
+                    case "gif":
+                        string gif = GifExportService.CaptureRegionGif(this);
+                        if (gif != null)
+                        {
+                            AppendLog(I18n.T("gif_done_title") + ": " + gif);
+                            SaveToastForm.ShowGifDone(gif);
+                        }
+                        break;
                     default:
                         ShowMain();
                         break;
@@ -167,6 +176,7 @@ namespace CaptureToText
         private static IEnumerable<KeyValuePair<string, string>> HotkeySettings()
         {
             yield return new KeyValuePair<string, string>("share", AppSettings.HotkeyShare);
+            yield return new KeyValuePair<string, string>("gif", AppSettings.HotkeyGif);
         }
 
         private void RegisterHotkeys()
