@@ -107,7 +107,6 @@ namespace CaptureToText.Tests
             using (ShowColourWindow(new Rectangle(300, 200, 100, 80), Color.FromArgb(200, 40, 90)))
             {
                 using (Bitmap b = CaptureService.CaptureRect(new Rectangle(290, 190, 120, 100), false))
-                    {
                 {
                     Assert.Equal(new Size(120, 100), b.Size);
                     Assert.Equal(Color.FromArgb(200, 40, 90).ToArgb(), b.GetPixel(60, 50).ToArgb());
