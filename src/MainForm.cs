@@ -37,7 +37,10 @@ namespace CaptureToText
             AddButton("tray_f6_share_916", delegate { RunCommand("share"); });
             AddButton("main_file_ocr", ActionFileOcr);
             AddButton("tray_gif_region", delegate { RunCommand("gif"); });
+            AddButton("tray_record_full", ScreenRecordService.StartFull);
+            AddButton("tray_record_stop", ScreenRecordService.Stop);
 
+            UpdateRecordButtons();
             _log = new TextBox
             {
                 Multiline = true,
@@ -80,7 +83,7 @@ namespace CaptureToText
             b.Click += delegate
             {
                 try { click(); }
-                catch (Exception ex) { AppendLog(key + ": " + ex.Message); }
+                catch (Exception ex) { AppendLog(I18n.T(key) + ": " + ex.Message); }
             };
             _buttons.Controls.Add(b);
         }
@@ -99,6 +102,13 @@ namespace CaptureToText
                 _buttons.FlowDirection = FlowDirection.TopDown;
                 _buttons.Width = Math.Max(UiTheme.ScalePx(220), ClientSize.Width / 3);
             }
+        }
+
+        /// <summary>Stop is enabled while a recording runs.</summary>
+        public void UpdateRecordButtons()
+        {
+            foreach (Control c in _buttons.Controls)
+                if ((c.Tag as string) == "tray_record_stop") c.Enabled = ScreenRecordService.IsRecording;
         }
 
         /// <summary>Adds a result line to the log box and the log file.</summary>
