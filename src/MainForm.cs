@@ -37,6 +37,12 @@ namespace CaptureToText
             AddButton("tray_f6_share_916", delegate { RunCommand("share"); });
             AddButton("main_file_ocr", ActionFileOcr);
             AddButton("tray_gif_region", delegate { RunCommand("gif"); });
+            AddButton("tray_f7_product_page", delegate { RunCommand("product"); });
+            AddButton("tray_product_split_file", delegate
+            {
+                string path = PickImageFile();
+                if (path != null) AppendLog(ProductHandoffService.RunSplitFromFile(this, path, 10).Replace("\n", "  "));
+            });
             AddButton("tray_record_full", ScreenRecordService.StartFull);
             AddButton("tray_record_stop", ScreenRecordService.Stop);
 
@@ -140,6 +146,9 @@ namespace CaptureToText
                             SaveToastForm.ShowGifDone(gif);
                         }
                         break;
+                    case "product":
+                        AppendLog(ProductHandoffService.RunHandoff(this, null, null).Replace("\n", "  "));
+                        break;
                     default:
                         ShowMain();
                         break;
@@ -187,6 +196,7 @@ namespace CaptureToText
         {
             yield return new KeyValuePair<string, string>("share", AppSettings.HotkeyShare);
             yield return new KeyValuePair<string, string>("gif", AppSettings.HotkeyGif);
+            yield return new KeyValuePair<string, string>("product", AppSettings.HotkeyProduct);
         }
 
         private void RegisterHotkeys()
