@@ -1,5 +1,13 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Drawing.Printing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -44,6 +52,108 @@ namespace CaptureToText
             {
                 Program.Log("shell open: " + ex.Message + " → xdg-open");
                 Process.Start(new ProcessStartInfo { FileName = "xdg-open", Arguments = "\"" + target + "\"", UseShellExecute = false });
+            }
+        }
+
+        /// <summary>Posts the image to AppSettings.UploadEndpoint (catbox form: reqtype=fileupload, fileToUpload) and returns the URL it answers.</summary>
+        public static string Upload(Bitmap bmp)
+        {
+            if (bmp == null) throw new ArgumentNullException("bmp");
+            if (!AppSettings.EnableUpload) throw new InvalidOperationException(I18n.T("upload_disabled"));
+            if (!EnsureUploadConsent()) throw new InvalidOperationException(I18n.T("upload_consent_denied"));
+            bool jpeg = AppSettings.UploadAsJpeg;
+            byte[] bytes = Encode(bmp, jpeg);
+            using (HttpClient client = new HttpClient(CreateHandler()) { Timeout = TimeSpan.FromSeconds(60) })
+            using (MultipartFormDataContent form = new MultipartFormDataContent())
+            {
+                form.Add(new StringContent("fileupload"), "reqtype");
+                ByteArrayContent file = new ByteArrayContent(bytes);
+                file.Headers.ContentType = new MediaTypeHeaderValue(jpeg ? "image/jpeg" : "image/png");
+                form.Add(file, "fileToUpload", "capture" + (jpeg ? ".jpg" : ".png"));
+                string answer;
+                HttpStatusCode status;
+                try
+                {
+                    using (HttpResponseMessage r = client.PostAsync(AppSettings.UploadEndpoint, form).GetAwaiter().GetResult())
+                    {
+                        status = r.StatusCode;
+                        answer = (r.Content.ReadAsStringAsync().GetAwaiter().GetResult() ?? "").Trim();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    throw new InvalidOperationException(AppSettings.UploadName + ": " + Reason(ex), ex);
+                }
+                if ((int)status >= 300 || !answer.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException(AppSettings.UploadName + ": " + (int)status + " " + answer);
+                Program.Log("upload " + bytes.Length + " bytes -> " + answer);
+                return answer;
+            }
+        }
+
+        private static byte[] Encode(Bitmap bmp, bool jpeg)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                if (!jpeg) bmp.Save(ms, ImageFormat.Png);
+                else
+                {
+                    ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                    using (EncoderParameters ep = new EncoderParameters(1))
+                    using (Bitmap flat = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Format24bppRgb))
+                    {
+                        using (Graphics g = Graphics.FromImage(flat)) { g.Clear(Color.White); g.DrawImage(bmp, 0, 0, bmp.Width, bmp.Height); }
+                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)AppSettings.JpgQuality);
+                        flat.Save(ms, codec, ep);
+                    }
+                }
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>The innermost message of a failed request (connection refused, proxy, DNS…).</summary>
+        private static string Reason(Exception ex)
+        {
+            while (ex.InnerException != null && !(ex is WebException)) ex = ex.InnerException;
+            return ex.Message;
+        }
+
+        /// <summary>The proxy ProxyMode says: none = direct, manual = ProxyHost:ProxyPort, else the system proxy.</summary>
+        internal static HttpClientHandler CreateHandler()
+        {
+            HttpClientHandler h = new HttpClientHandler();
+            string mode = (AppSettings.ProxyMode ?? "system").ToLowerInvariant();
+            if (mode == "none") h.UseProxy = false;
+            else if (mode == "manual" && !string.IsNullOrWhiteSpace(AppSettings.ProxyHost))
+            {
+                h.UseProxy = true;
+                h.Proxy = new WebProxy(AppSettings.ProxyHost.Trim(), AppSettings.ProxyPort);
+            }
+            else
+            {
+                h.UseProxy = true;
+                h.Proxy = WebRequest.GetSystemWebProxy();
+            }
+            return h;
+        }
+
+        /// <summary>A PrintDialog, then the image fitted inside the page margins.</summary>
+        public static void Print(Bitmap bmp)
+        {
+            if (bmp == null) throw new ArgumentNullException("bmp");
+            using (PrintDocument doc = new PrintDocument { DocumentName = "CaptureToText" })
+            using (PrintDialog dlg = new PrintDialog { Document = doc, UseEXDialog = true })
+            {
+                doc.DefaultPageSettings.Landscape = bmp.Width > bmp.Height;
+                doc.PrintPage += (s, e) =>
+                {
+                    Rectangle m = e.MarginBounds;
+                    double k = Math.Min(m.Width / (double)bmp.Width, m.Height / (double)bmp.Height);
+                    int w = (int)(bmp.Width * k), h = (int)(bmp.Height * k);
+                    e.Graphics.DrawImage(bmp, m.Left + (m.Width - w) / 2, m.Top + (m.Height - h) / 2, w, h);
+                    e.HasMorePages = false;
+                };
+                if (dlg.ShowDialog() == DialogResult.OK) doc.Print();
             }
         }
 
