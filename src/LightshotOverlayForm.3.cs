@@ -141,6 +141,373 @@ namespace CaptureToText
             get { return _mode == OverlayMode.TextExtract; }
         }
 
+        /// <summary>A panel in ChromeBack with rounded corners.</summary>
+        private Panel CreateRoundedChrome(int width, int height, int radius)
+        {
+            Panel p = new Panel
+            {
+                Size = new Size(width, height),
+                BackColor = ChromeBack,
+                Cursor = Cursors.Default,
+                Margin = Padding.Empty,
+                Padding = Padding.Empty
+            };
+            p.SizeChanged += delegate
+            {
+                try
+                {
+                    int d = Math.Max(2, Math.Min(radius * 2, Math.Min(p.Width, p.Height)));
+                    using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
+                    {
+                        path.AddArc(0, 0, d, d, 180, 90);
+                        path.AddArc(p.Width - d, 0, d, d, 270, 90);
+                        path.AddArc(p.Width - d, p.Height - d, d, d, 0, 90);
+                        path.AddArc(0, p.Height - d, d, d, 90, 90);
+                        path.CloseFigure();
+                        Region old = p.Region;
+                        p.Region = new Region(path);
+                        if (old != null) old.Dispose();
+                    }
+                }
+                catch
+                {
+                }
+            };
+            return p;
+        }
+
+        /// <summary>A flat icon button; Tag = name, AccessibleName = tooltip.</summary>
+        private Button IconButton(string name, string tooltip, Action click, int width, int height)
+        {
+            int iconPx = _iconPx > 0 ? _iconPx : UiTheme.IconPx;
+            Bitmap icon = DrawIcon(name, Math.Min(iconPx, Math.Max(12, Math.Min(width, height) - 6)));
+            _icons.Add(icon);
+            Button b = new Button
+            {
+                Size = new Size(width, height),
+                Margin = new Padding(1),
+                Padding = Padding.Empty,
+                FlatStyle = FlatStyle.Flat,
+                BackColor = ChromeBack,
+                Image = icon,
+                ImageAlign = ContentAlignment.MiddleCenter,
+                Text = "",
+                Tag = name,
+                AccessibleName = tooltip,
+                Cursor = Cursors.Default,
+                TabStop = false,
+                UseVisualStyleBackColor = false
+            };
+            b.FlatAppearance.BorderSize = 0;
+            b.FlatAppearance.MouseOverBackColor = ChromeActive;
+            try
+            {
+                if (_tips != null) _tips.SetToolTip(b, tooltip);
+            }
+            catch
+            {
+            }
+
+            if (click != null)
+                b.Click += delegate { click(); };
+            return b;
+        }
+
+        private Button ToolButton(string name, string tooltip, DrawTool tool)
+        {
+            int size = _railBtnSize > 0 ? _railBtnSize : UiTheme.ToolBtn;
+            Button b = IconButton(name, tooltip, delegate { SelectTool(tool); }, size, size);
+            _toolButtons[tool] = b;
+            return b;
+        }
+
+        /// <summary>A plain drawn glyph for each rail, action bar and share panel name.</summary>
+        private Bitmap DrawIcon(string name, int px)
+        {
+            Bitmap bmp = new Bitmap(px, px);
+            using (Graphics g = Graphics.FromImage(bmp))
+            using (Pen pen = new Pen(ChromeInk, Math.Max(1.5f, px / 14f)))
+            using (SolidBrush ink = new SolidBrush(ChromeInk))
+            using (Font font = new Font(FontFamily.GenericSansSerif, Math.Max(6f, px * 0.42f), FontStyle.Bold, GraphicsUnit.Pixel))
+            {
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+                pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                int m = px / 5, e = px - m, c = px / 2;
+                Rectangle box = new Rectangle(m, m, e - m, e - m);
+                Action<string> letters = delegate(string text)
+                {
+                    using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                        g.DrawString(text, font, ink, new RectangleF(0, 0, px, px), sf);
+                };
+                switch (name)
+                {
+                    case "pen": g.DrawBezier(pen, m, e, c - m, m, c + m, e, e, m); break;
+                    case "line": g.DrawLine(pen, m, e, e, m); break;
+                    case "arrow": DrawArrow(g, pen, new Point(m, e), new Point(e, m)); break;
+                    case "rect": g.DrawRectangle(pen, box); break;
+                    case "oval": g.DrawEllipse(pen, box); break;
+                    case "marker":
+                        using (Pen wide = new Pen(Color.FromArgb(150, 255, 200, 0), px / 4f))
+                            g.DrawLine(wide, m, c, e, c);
+                        break;
+                    case "text": letters("T"); break;
+                    case "number": g.DrawEllipse(pen, box); letters("1"); break;
+                    case "blur":
+                        for (int y = m; y < e; y += Math.Max(2, (e - m) / 3))
+                            for (int x = m + ((y / Math.Max(2, (e - m) / 3)) % 2) * Math.Max(2, (e - m) / 3); x < e; x += 2 * Math.Max(2, (e - m) / 3))
+                                g.FillRectangle(ink, x, y, Math.Max(2, (e - m) / 3), Math.Max(2, (e - m) / 3));
+                        break;
+                    case "color": g.DrawRectangle(pen, box); break;
+                    case "thickness":
+                        for (int i = 0; i < 3; i++)
+                            using (Pen t = new Pen(ChromeInk, 1 + i * px / 12f))
+                                g.DrawLine(t, m, m + i * (e - m) / 2, e, m + i * (e - m) / 2);
+                        break;
+                    case "undo": g.DrawArc(pen, box, 200, 250); DrawArrow(g, pen, new Point(m + 1, c + 1), new Point(m, c - 2)); break;
+                    case "reset": g.DrawLine(pen, m, m, e, e); g.DrawLine(pen, e, m, m, e); break;
+                    case "light":
+                        g.DrawEllipse(pen, c - px / 6, c - px / 6, px / 3, px / 3);
+                        for (int i = 0; i < 8; i++)
+                        {
+                            double a = i * Math.PI / 4;
+                            g.DrawLine(pen, (float)(c + px / 4.0 * Math.Cos(a)), (float)(c + px / 4.0 * Math.Sin(a)), (float)(c + (c - 2) * Math.Cos(a)), (float)(c + (c - 2) * Math.Sin(a)));
+                        }
+                        break;
+                    case "editor": g.DrawRectangle(pen, box); g.DrawLine(pen, c, e - 2, e - 2, c); break;
+                    case "save": g.DrawRectangle(pen, box); g.FillRectangle(ink, c - m / 2, m, m, c - m); break;
+                    case "copy": g.DrawRectangle(pen, m, m, c, c); g.DrawRectangle(pen, c - m / 2, c - m / 2, c, c); break;
+                    case "gif": letters("GIF"); break;
+                    case "record": g.DrawEllipse(pen, box); g.FillEllipse(Brushes.Red, c - px / 6, c - px / 6, px / 3, px / 3); break;
+                    case "print": g.DrawRectangle(pen, m, c - m, e - m, c - m); g.DrawRectangle(pen, c - m, m, 2 * m, c - 2 * m + 1); break;
+                    case "share": g.DrawLine(pen, m, c, e, m); g.DrawLine(pen, m, c, e, e); g.FillEllipse(ink, m - 2, c - 2, 5, 5); break;
+                    case "more": for (int i = -1; i <= 1; i++) g.FillEllipse(ink, c + i * px / 4 - 2, c - 2, 4, 4); break;
+                    case "close": g.DrawLine(pen, m, m, e, e); g.DrawLine(pen, e, m, m, e); break;
+                    case "kakao": letters("K"); break;
+                    case "twitter": letters("X"); break;
+                    case "facebook": letters("f"); break;
+                    case "telegram": DrawArrow(g, pen, new Point(m, e), new Point(e, m)); break;
+                    case "band": letters("b"); break;
+                    default: letters((name ?? "?").Substring(0, 1).ToUpperInvariant()); break;
+                }
+            }
+            return bmp;
+        }
+
+        /// <summary>Builds the tool rail and the action bar once, each hosted in an OverlayChromeForm.</summary>
+        private void EnsureMarkupChrome()
+        {
+            if (_markupChromeBuilt)
+                return;
+            ApplyAdaptiveChromeDensity();
+            _toolRail = BuildToolRail();
+            _actionBar = BuildActionBar();
+            _toolRail.Visible = false;
+            _actionBar.Visible = false;
+            _toolChrome = new OverlayChromeForm(this, _toolRail);
+            _actionChrome = new OverlayChromeForm(this, _actionBar);
+            _markupChromeBuilt = true;
+        }
+
+        /// <summary>Builds the text-extract bar (status and buttons) once, inside the overlay.</summary>
+        private void EnsureExtractChrome()
+        {
+            if (_extractChromeBuilt)
+                return;
+            int h = UiTheme.BtnH;
+            _extractBar = CreateRoundedChrome(300, h + 40, ChromeRadius);
+            _extractBar.Visible = false;
+            FlowLayoutPanel flow = new FlowLayoutPanel
+            {
+                AutoSize = true,
+                AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                FlowDirection = FlowDirection.LeftToRight,
+                WrapContents = true,
+                MaximumSize = new Size(UiTheme.ScalePx(760), 0),
+                Padding = new Padding(6),
+                BackColor = ChromeBack,
+                Location = Point.Empty
+            };
+            _extractStatus = new Label
+            {
+                AutoSize = true,
+                MaximumSize = new Size(UiTheme.ScalePx(740), 0),
+                Margin = new Padding(4, 4, 4, 4),
+                ForeColor = ChromeInk,
+                Font = UiTheme.Ui,
+                Text = I18n.T("textract_working")
+            };
+            flow.SetFlowBreak(_extractStatus, true);
+            flow.Controls.Add(_extractStatus);
+            Func<string, Action, Button> add = delegate(string key, Action click)
+            {
+                Button b = new Button { Text = I18n.T(key), Tag = key, AccessibleName = I18n.T(key), Cursor = Cursors.Default, TabStop = false };
+                UiTheme.ApplyMenuButton(b);
+                b.Click += delegate { click(); };
+                flow.Controls.Add(b);
+                return b;
+            };
+            _btnCopyAll = add("textract_copy_all", CopyAllExtracted);
+            _btnCopySel = add("textract_copy_selected", delegate { CopySelectionToClipboard(true); });
+            _btnMaskPii = add("textract_mask", CopyMaskedPii);
+            _btnExtractNotepad = add("textract_notepad", OpenExtractNotepad);
+            _btnToMarkup = add("session_to_markup", delegate { SetMode(OverlayMode.Markup); });
+            _btnExtractClose = add("textract_close", Cancel);
+            _extractBar.Controls.Add(flow);
+            Controls.Add(_extractBar);
+            _extractChromeBuilt = true;
+            SetExtractBarBusy(_ocrBusy, _ocr != null);
+            ResizeExtractBarToContent();
+        }
+
+        /// <summary>Shows the chrome for the mode once there is a selection.</summary>
+        private void EnsureMenus()
+        {
+            if (IsExtractMode)
+                EnsureExtractChrome();
+            else
+                EnsureMarkupChrome();
+            if (_selection.Width >= 2 && _selection.Height >= 2)
+                ApplyChromeForMode();
+        }
+
+        /// <summary>Markup: rail and action bar; text extract: the extract bar.</summary>
+        private void ApplyChromeForMode()
+        {
+            bool show = _selection.Width >= 2 && _selection.Height >= 2 && !_menusHiddenForGesture;
+            if (IsExtractMode)
+            {
+                SetMarkupChromeHidden();
+                EnsureExtractChrome();
+                if (show)
+                    PositionExtractBar();
+                else
+                    _extractBar.Visible = false;
+                return;
+            }
+
+            if (_extractBar != null)
+                _extractBar.Visible = false;
+            SetMenusVisible(show);
+        }
+
+        private void SetMarkupChromeHidden()
+        {
+            if (_toolRail != null) _toolRail.Visible = false;
+            if (_actionBar != null) _actionBar.Visible = false;
+            if (_sharePanel != null) _sharePanel.Visible = false;
+            try { if (_toolChrome != null) _toolChrome.HideChrome(); } catch { }
+            try { if (_actionChrome != null) _actionChrome.HideChrome(); } catch { }
+        }
+
+        private void SetExtractBarBusy(bool busy, bool hasResult)
+        {
+            bool ready = !busy && hasResult;
+            foreach (Button b in new[] { _btnCopyAll, _btnCopySel, _btnMaskPii, _btnExtractNotepad })
+                if (b != null) b.Enabled = ready;
+            if (_btnToMarkup != null) _btnToMarkup.Enabled = true;
+            if (_btnExtractClose != null) _btnExtractClose.Enabled = true;
+        }
+
+        private void ResizeExtractBarToContent()
+        {
+            if (_extractBar == null || _extractBar.Controls.Count == 0)
+                return;
+            Control flow = _extractBar.Controls[0];
+            flow.PerformLayout();
+            Size pref = flow.PreferredSize;
+            _extractBar.Size = new Size(pref.Width + 4, pref.Height + 4);
+        }
+
+        /// <summary>Picks the chrome button and icon sizes from the selection's monitor, once.</summary>
+        private void ApplyAdaptiveChromeDensity()
+        {
+            if (_chromeDensityLocked)
+                return;
+            Rectangle monitor = MonitorClientForSelection();
+            float k = monitor.Height >= 2000 ? 1.25f : monitor.Height < 800 ? 0.85f : 1f;
+            _railBtnSize = (int)(UiTheme.ToolBtn * k);
+            _actionBtnW = (int)(UiTheme.ActionBtnW * k);
+            _actionBtnH = (int)(UiTheme.ActionBtnH * k);
+            _iconPx = (int)(UiTheme.IconPx * k);
+            _chromeDensityLocked = true;
+        }
+
+        /// <summary>Places the host windows at the client rectangles (screen coordinates) and shows or hides them.</summary>
+        private void PlaceChromeHosts(Rectangle toolRect, Rectangle actionRect, bool show)
+        {
+            Rectangle toolScreen = RectangleToScreen(toolRect);
+            Rectangle actionScreen = RectangleToScreen(actionRect);
+            if (!show)
+            {
+                if (_toolChrome != null) _toolChrome.HideChrome();
+                if (_actionChrome != null) _actionChrome.HideChrome();
+                return;
+            }
+
+            if (_toolRail != null) _toolRail.Visible = true;
+            if (_actionBar != null) _actionBar.Visible = true;
+            if (_toolChrome != null)
+            {
+                _toolChrome.Bounds = toolScreen;
+                _toolChrome.EnsureSolidVisible(false);
+            }
+
+            if (_actionChrome != null)
+            {
+                _actionChrome.Bounds = actionScreen;
+                _actionChrome.EnsureSolidVisible(false);
+            }
+
+            _lastToolScreen = toolScreen;
+            _lastActionScreen = actionScreen;
+        }
+
+        /// <summary>Places a chrome panel inside the overlay (the path without host windows).</summary>
+        private void PlaceInFormChromeFast(Panel panel, Rectangle rect, bool show)
+        {
+            if (panel == null)
+                return;
+            if (panel.Parent != this)
+                Controls.Add(panel);
+            panel.Bounds = rect;
+            panel.Visible = show;
+            if (show)
+                panel.BringToFront();
+        }
+
+        /// <summary>Keeps visible host windows above the overlay.</summary>
+        private void ReassertChromeHosts()
+        {
+            if (_menusHiddenForGesture)
+                return;
+            try
+            {
+                if (_toolChrome != null && _toolChrome.Visible) _toolChrome.EnsureSolidVisible(false);
+                if (_actionChrome != null && _actionChrome.Visible) _actionChrome.EnsureSolidVisible(false);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>Places the share panel under the action bar (above it when there is no room).</summary>
+        private void PositionSharePanel()
+        {
+            if (_sharePanel == null)
+                return;
+            Rectangle anchor = _actionChrome != null && _actionChrome.Visible
+                ? RectangleToClient(_actionChrome.Bounds)
+                : (_actionBar != null ? _actionBar.Bounds : _selection);
+            int x = Clamp(anchor.Right - _sharePanel.Width, 0, Math.Max(0, ClientSize.Width - _sharePanel.Width));
+            int y = anchor.Bottom + MenuGap;
+            if (y + _sharePanel.Height > ClientSize.Height)
+                y = Math.Max(0, anchor.Top - _sharePanel.Height - MenuGap);
+            _sharePanel.Location = new Point(x, y);
+            _sharePanel.BringToFront();
+        }
+
         private Panel BuildToolRail()
         {
             int b = _railBtnSize > 0 ? _railBtnSize : UiTheme.ToolBtn;
@@ -300,6 +667,8 @@ namespace CaptureToText
                     {
                         menu.Items.Add(I18n.T("share_empty"), null, delegate { });
                     }
+                    menu.Items.Add(I18n.T("tray_f6_share_916"), null, delegate { ActionShare916(); });
+                    menu.Items.Add(I18n.T("tray_f6_share_11"), null, delegate { ActionShare11(); });
                     if (AppSettings.EnableGoogle)
                     {
                         menu.Items.Add(I18n.T("tip_google"), null, delegate { GoogleSearch(); });

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
@@ -6,11 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
 using Tesseract;
-using Windows.Graphics.Imaging;
-using Windows.Media.Ocr;
-using WinIO = global::Windows.Storage.Streams;
-using WinRtPoint = global::Windows.Foundation.Point;
-using WinRtRect = global::Windows.Foundation.Rect;
 
 namespace CaptureToText
 {
@@ -813,6 +809,57 @@ namespace CaptureToText
             base.OnMouseUp(e);
         }
 
+        /// <summary>Freezes the selection, makes the tool current, marks its rail button and sets the cursor.</summary>
+        private void SelectTool(DrawTool tool)
+        {
+            if (!FreezeSelection())
+                return;
+            _tool = tool;
+            foreach (KeyValuePair<DrawTool, Button> kv in _toolButtons)
+            {
+                try
+                {
+                    kv.Value.BackColor = kv.Key == tool ? ChromeActive : ChromeBack;
+                }
+                catch
+                {
+                }
+            }
+
+            SetOverlayCursor(CursorForActiveTool());
+            Invalidate(SelectionVisualBounds(_selection));
+        }
+
+        /// <summary>Switches markup ↔ text extract in place; text extract reads the current selection.</summary>
+        private void SetMode(OverlayMode mode)
+        {
+            if (_mode == mode)
+                return;
+            _mode = mode;
+            _tool = null;
+            try
+            {
+                if (_ocrCts != null)
+                    _ocrCts.Cancel();
+            }
+            catch
+            {
+            }
+
+            _ocrBusy = false;
+            _ocrGeneration++;
+            _ocr = null;
+            _selectedWords.Clear();
+            _selectedLines.Clear();
+            _ocrFailedSelection = Rectangle.Empty;
+            _menusHiddenForGesture = false;
+            SetOverlayCursor(CaptureCursors.SelectCross);
+            ApplyChromeForMode();
+            if (mode == OverlayMode.TextExtract && _selection.Width >= 5 && _selection.Height >= 5)
+                RunRegionOcr(true);
+            Invalidate();
+        }
+
         public void ForwardKeyFromChrome(KeyEventArgs e)
         {
             OnKeyDown(e);
@@ -822,7 +869,7 @@ namespace CaptureToText
         {
             if (e.KeyCode == Keys.Tab && !e.Control && !e.Alt)
             {
-                SetMode(IsExtractMode ? OverlayMode.Image : OverlayMode.Extract);
+                SetMode(IsExtractMode ? OverlayMode.Markup : OverlayMode.TextExtract);
                 e.SuppressKeyPress = true;
                 e.Handled = true;
                 base.OnKeyDown(e);

@@ -370,6 +370,42 @@ internal sealed partial class LightshotOverlayForm : Form
         }
     }
 
+    /// <summary>Uploads the canvas (consent first), puts the URL on the clipboard and finishes.</summary>
+    private void UploadShare()
+    {
+        string name = string.IsNullOrWhiteSpace(AppSettings.UploadName) ? I18n.T("tip_upload") : AppSettings.UploadName;
+        CompleteExternal(name, () =>
+        {
+            string url = ShareService.Upload(_canvas!);
+            Clipboard.SetText(url);
+            return url;
+        });
+    }
+
+    /// <summary>A {url} target uploads first and gets the URL; a {file} target gets the saved capture.</summary>
+    private void ShareTo(SnsTarget target)
+    {
+        string template = target.Path ?? "";
+        string name = CleanSnsDisplayName(target.Name, target.Id);
+        if (string.IsNullOrWhiteSpace(template))
+        {
+            MessageBox.Show(this, I18n.T("share_empty"), name, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return;
+        }
+        CompleteExternal(name, () =>
+        {
+            if (template.IndexOf("{url}", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                string url = ShareService.Upload(_canvas!);
+                ShareService.LaunchSns(template, url, "");
+                return url;
+            }
+            string file = CaptureSaveService.QuickSave(_canvas!, "screenshot");
+            ShareService.LaunchSns(template, "", file);
+            return file;
+        });
+    }
+
     private static string CleanSnsDisplayName(string? name, string id)
     {
         string s = (name ?? "").Trim();
@@ -377,7 +413,7 @@ internal sealed partial class LightshotOverlayForm : Form
         {
             int dot = s.IndexOf('.');
             if (char.IsDigit(s[0]) && dot > 0 && dot < 4)
-                s = s[(dot + 1)..].Trim();
+                s = s.Substring(dot + 1).Trim();
         }
         return string.IsNullOrEmpty(s) ? (id ?? "SNS") : s;
     }

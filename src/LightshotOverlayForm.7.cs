@@ -492,6 +492,48 @@ namespace CaptureToText
             return v;
         }
 
+        private Point Clamp(Point p)
+        {
+            return new Point(Clamp(p.X, 0, Math.Max(0, ClientSize.Width - 1)), Clamp(p.Y, 0, Math.Max(0, ClientSize.Height - 1)));
+        }
+
+        private static Rectangle Normalize(Point a, Point b)
+        {
+            return Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
+        }
+
+        /// <summary>Overlay client point → canvas (selection-relative) point.</summary>
+        private Point ToCanvas(Point client)
+        {
+            return new Point(client.X - _selection.X, client.Y - _selection.Y);
+        }
+
+        /// <summary>Moves the edges that handle (0–7, as HandlePoints orders them) holds, from _startSelection.</summary>
+        private void ResizeSelection(int handle, Point p)
+        {
+            int l = _startSelection.Left, t = _startSelection.Top, r = _startSelection.Right, b = _startSelection.Bottom;
+            if (handle == 0 || handle == 6 || handle == 7) l = p.X;
+            if (handle == 2 || handle == 3 || handle == 4) r = p.X;
+            if (handle == 0 || handle == 1 || handle == 2) t = p.Y;
+            if (handle == 4 || handle == 5 || handle == 6) b = p.Y;
+            _selection = Rectangle.FromLTRB(Math.Min(l, r), Math.Min(t, b), Math.Max(Math.Max(l, r), Math.Min(l, r) + 1), Math.Max(Math.Max(t, b), Math.Min(t, b) + 1));
+        }
+
+        private static void DrawArrow(Graphics g, Pen pen, Point from, Point to)
+        {
+            g.DrawLine(pen, from, to);
+            double angle = Math.Atan2(to.Y - from.Y, to.X - from.X);
+            double head = Math.Max(10, pen.Width * 4);
+            PointF[] tip =
+            {
+                to,
+                new PointF((float)(to.X - head * Math.Cos(angle - 0.45)), (float)(to.Y - head * Math.Sin(angle - 0.45))),
+                new PointF((float)(to.X - head * Math.Cos(angle + 0.45)), (float)(to.Y - head * Math.Sin(angle + 0.45)))
+            };
+            using (SolidBrush fill = new SolidBrush(pen.Color))
+                g.FillPolygon(fill, tip);
+        }
+
         private Rectangle MonitorClientForSelection()
         {
             Rectangle client = ClientRectangle;

@@ -9,7 +9,7 @@ namespace CaptureToText
 {
     internal sealed partial class LightshotOverlayForm : Form
     {
-        const string GoogleLensUrl = "https://lens.google.com/upload";
+        internal const string GoogleLensUrl = "https://lens.google.com/upload";
         const int MenuGap = 6;
         const int MenuInsetInside = 10;
         const int ChromeRadius = 12;
@@ -17,6 +17,19 @@ namespace CaptureToText
         const DashStyle SelPenDash = DashStyle.Solid;
         const float SelOutlineWidth = 1f;
         const DashStyle SelOutlineDash = DashStyle.Solid;
+        static readonly Color ChromeBack = Color.FromArgb(255, 244, 245, 247);
+        static readonly Color ChromeInk = Color.FromArgb(255, 52, 56, 64);
+        static readonly Color ChromeActive = Color.FromArgb(255, 206, 224, 255);
+        static readonly Color SelPenColor = Color.FromArgb(255, 255, 255, 255);
+        static readonly Color SelOutlineColor = Color.FromArgb(170, 0, 0, 0);
+        static readonly Color ExtractPurple = Color.FromArgb(255, 140, 82, 255);
+        static readonly Color ExtractFill = Color.FromArgb(40, 140, 82, 255);
+        static readonly Color ExtractHover = Color.FromArgb(90, 140, 82, 255);
+        static readonly Color ExtractSelected = Color.FromArgb(130, 140, 82, 255);
+        static readonly Color GifRecBorder = Color.FromArgb(255, 235, 40, 40);
+        static readonly Color GifRecAccent = Color.FromArgb(255, 255, 140, 140);
+        static readonly SolidBrush TileDimBrush = new SolidBrush(Color.FromArgb(110, 0, 0, 0));
+        static readonly Color LiveTransparentKey = Color.FromArgb(255, 255, 0, 255);
 
         bool _otherTilesPending;
         bool _liveGlass;

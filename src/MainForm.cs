@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace CaptureToText
@@ -30,6 +31,8 @@ namespace CaptureToText
             MinimumSize = ResponsiveLayout.PreferredMinMainSize(this);
 
             _buttons = new FlowLayoutPanel { Padding = new Padding(UiTheme.ScalePx(8)), WrapContents = true, AutoScroll = true };
+            AddButton("main_region", delegate { RunCommand("region"); });
+            AddButton("main_textract", delegate { RunCommand("textract"); });
             AddButton("main_options", ActionOptions);
             AddButton("main_save_folder", delegate { CaptureSaveService.ShowSaveFolderDialog(this); });
             AddButton("main_history", delegate { ShareService.OpenShell(HistoryService.Folder); });
@@ -62,6 +65,7 @@ namespace CaptureToText
             Resize += delegate { ApplySplit(); };
 
             ContextMenuStrip menu = new ContextMenuStrip();
+            menu.Items.Add(I18n.T("tray_make_screenshot"), null, delegate { RunCommand("region"); });
             menu.Items.Add(I18n.T("tray_open_main"), null, delegate { RunCommand("activate"); });
             menu.Items.Add(I18n.T("tray_options"), null, delegate { ActionOptions(); });
             menu.Items.Add(new ToolStripSeparator());
@@ -69,6 +73,7 @@ namespace CaptureToText
             UiTheme.ApplyContextMenu(menu);
             _tray = new NotifyIcon { Text = I18n.T("app_title"), ContextMenuStrip = menu, Visible = true };
             try { _tray.Icon = AppIcon.Load() ?? SystemIcons.Application; } catch { _tray.Icon = SystemIcons.Application; }
+            _tray.DoubleClick += delegate { RunCommand("region"); };
 
             CreateHandle();
             RegisterHotkeys();
@@ -134,6 +139,12 @@ namespace CaptureToText
             {
                 switch (c)
                 {
+                    case "region":
+                        RunOverlay(OverlayMode.Markup);
+                        break;
+                    case "textract":
+                        RunOverlay(OverlayMode.TextExtract);
+                        break;
                     case "share":
                         QuickShareService.QuickShareLatest(this, QuickShareService.AspectPreset.Story916);
                         if (QuickShareService.LastSharedPath != null) AppendLog(QuickShareService.LastSharedPath);
@@ -155,6 +166,39 @@ namespace CaptureToText
                 }
             }
             catch (Exception ex) { AppendLog(c + ": " + ex.Message); }
+        }
+
+        /// <summary>The capture overlay, then the after-capture options on what it saved.</summary>
+        private void RunOverlay(OverlayMode mode)
+        {
+            string saved;
+            using (LightshotOverlayForm overlay = new LightshotOverlayForm(mode))
+            {
+                overlay.ShowDialog();
+                AppendLog(overlay.LastStatus);
+                saved = overlay.SavedPath;
+            }
+            if (string.IsNullOrEmpty(saved) || !File.Exists(saved)) return;
+            using (Image img = Image.FromFile(saved))
+            using (Bitmap bmp = new Bitmap(img))
+            {
+                if (AppSettings.AutoCopyImage)
+                {
+                    try { Clipboard.SetImage(bmp); } catch (Exception ex) { Program.Log("auto copy: " + ex.Message); }
+                }
+                if (AppSettings.AutoOcr)
+                {
+                    string text = OcrService.RecognizeBitmap(bmp);
+                    TextEditorService.ApplyOcrResult(text);
+                    AppendLog("OCR " + text.Length + ": " + TextEditorService.LastTextPath);
+                }
+                if (AppSettings.OpenEditorAfterCapture)
+                {
+                    using (EditorForm editor = new EditorForm(bmp) { TopMost = AppSettings.TopMostEditor })
+                        editor.ShowDialog();
+                }
+            }
+            if (AppSettings.ShowBalloon) SaveToastForm.ShowPath(this, saved);
         }
 
         private void ShowMain()
@@ -194,6 +238,8 @@ namespace CaptureToText
         /// <summary>Hotkey settings whose action this window performs, by action name.</summary>
         private static IEnumerable<KeyValuePair<string, string>> HotkeySettings()
         {
+            yield return new KeyValuePair<string, string>("region", AppSettings.HotkeyRegion);
+            yield return new KeyValuePair<string, string>("textract", AppSettings.HotkeyOcr);
             yield return new KeyValuePair<string, string>("share", AppSettings.HotkeyShare);
             yield return new KeyValuePair<string, string>("gif", AppSettings.HotkeyGif);
             yield return new KeyValuePair<string, string>("product", AppSettings.HotkeyProduct);

@@ -137,6 +137,35 @@ namespace CaptureToText
             return h;
         }
 
+        /// <summary>Uploads the image to Google Lens through the configured proxy and opens the result page in the browser.</summary>
+        public static void OpenGoogleLens(Bitmap bmp)
+        {
+            if (bmp == null) throw new ArgumentNullException("bmp");
+            HttpClientHandler handler = CreateHandler();
+            handler.AllowAutoRedirect = false;
+            using (HttpClient client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) })
+            using (MultipartFormDataContent form = new MultipartFormDataContent())
+            {
+                ByteArrayContent file = new ByteArrayContent(Encode(bmp, false));
+                file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+                form.Add(file, "encoded_image", "capture.png");
+                string result;
+                try
+                {
+                    using (HttpResponseMessage r = client.PostAsync(LightshotOverlayForm.GoogleLensUrl + "?ep=ccm&s=4&st=" + DateTime.UtcNow.Ticks, form).GetAwaiter().GetResult())
+                    {
+                        if (r.Headers.Location == null) throw new InvalidOperationException((int)r.StatusCode + " " + r.ReasonPhrase);
+                        result = new Uri(new Uri(LightshotOverlayForm.GoogleLensUrl), r.Headers.Location).ToString();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    throw new InvalidOperationException(I18n.T("tip_google") + ": " + Reason(ex), ex);
+                }
+                OpenShell(result);
+            }
+        }
+
         /// <summary>A PrintDialog, then the image fitted inside the page margins.</summary>
         public static void Print(Bitmap bmp)
         {
