@@ -812,6 +812,7 @@ namespace CaptureToText
         /// <summary>Freezes the selection, makes the tool current, marks its rail button and sets the cursor.</summary>
         private void SelectTool(DrawTool tool)
         {
+            EnsureOriginalHistory();
             if (!FreezeSelection())
                 return;
             _tool = tool;
@@ -858,6 +859,12 @@ namespace CaptureToText
             if (mode == OverlayMode.TextExtract && _selection.Width >= 5 && _selection.Height >= 5)
                 RunRegionOcr(true);
             Invalidate();
+        }
+
+        /// <summary>Tab switches the mode (OnKeyDown) instead of moving the focus.</summary>
+        protected override bool IsInputKey(Keys keyData)
+        {
+            return keyData == Keys.Tab || base.IsInputKey(keyData);
         }
 
         public void ForwardKeyFromChrome(KeyEventArgs e)

@@ -587,7 +587,7 @@ namespace CaptureToText
 
         private void PaintShareXClassic(Graphics g)
         {
-            g.CompositingMode = CompositingMode.SourceCopy;
+            g.CompositingMode = CompositingMode.SourceOver;
             g.CompositingQuality = CompositingQuality.HighSpeed;
             g.InterpolationMode = InterpolationMode.NearestNeighbor;
             g.SmoothingMode = SmoothingMode.None;
@@ -603,7 +603,7 @@ namespace CaptureToText
                         g.DrawImageUnscaled(tile.Screen, tile.Origin);
                         g.CompositingMode = CompositingMode.SourceOver;
                         g.FillRectangle(TileDimBrush, tile.ClientBounds);
-                        g.CompositingMode = CompositingMode.SourceCopy;
+                        g.CompositingMode = CompositingMode.SourceOver;
                     }
                     catch { }
                 }
@@ -613,7 +613,7 @@ namespace CaptureToText
                 try { DrawCaptureHint(g); } catch { }
                 return;
             }
-            g.CompositingMode = CompositingMode.SourceCopy;
+            g.CompositingMode = CompositingMode.SourceOver;
             try
             {
                 if (_canvas != null && _selectionFrozen
