@@ -34,6 +34,13 @@ namespace CaptureToText
             overlay.FormClosed += delegate { try { Close(); Dispose(); } catch { } };
         }
 
+        /// <summary>Tab, Esc, Enter and arrows go to the overlay instead of moving the focus between chrome buttons.</summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            try { _overlay.ForwardKeyFromChrome(new KeyEventArgs(keyData)); } catch { }
+            return true;
+        }
+
         protected override bool ShowWithoutActivation
         {
             get { return true; }
