@@ -512,7 +512,7 @@ namespace CaptureToText
         {
             int b = _railBtnSize > 0 ? _railBtnSize : UiTheme.ToolBtn;
             int pad = b <= 26 ? 2 : 3;
-            int count = 14;
+            int count = 15;
             // Portrait captures are narrow: stack icons vertically so the rail does not stick out left/right.
             bool horizontal = count > MenuInsetInside
                 || (_selection.Height > 0 && _selection.Height < count * (b + 2));
