@@ -146,8 +146,9 @@ namespace CaptureToText
                         RunOverlay(OverlayMode.TextExtract);
                         break;
                     case "share":
+                        string before = QuickShareService.LastSharedPath;
                         QuickShareService.QuickShareLatest(this, QuickShareService.AspectPreset.Story916);
-                        if (QuickShareService.LastSharedPath != null) AppendLog(QuickShareService.LastSharedPath);
+                        if (QuickShareService.LastSharedPath != before) AppendLog(QuickShareService.LastSharedPath);
                         break;
                     case "gif":
                         string gif = GifExportService.CaptureRegionGif(this);
