@@ -126,8 +126,7 @@ namespace CaptureToText
                 u[y] = (px[row + 2] >> 4 << 8) | (px[row + 1] >> 4 << 4) | (px[row] >> 4);
                 for (int x = 1; x < w && u[y] >= 0; x++)
                 {
-                    int i = row + x * 4;
-                    if (Math.Abs(px[i] - px[row]) + Math.Abs(px[i + 1] - px[row + 1]) + Math.Abs(px[i + 2] - px[row + 2]) > 24) u[y] = -1;
+                    if (!ImageProductEnhanceService.SameColour(px, row + x * 4, row)) u[y] = -1;
                 }
             }
             return u;
