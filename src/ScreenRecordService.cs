@@ -16,7 +16,6 @@ namespace CaptureToText
         private static IScreenVideoWriter[] _writers;
         private static SynchronizationContext _ui;
         private static string _stopReason;
-        private static int _frames;
 
         public static bool IsRecording { get { return _recording; } }
         public static string LastOutputPath { get; private set; }
@@ -56,7 +55,6 @@ namespace CaptureToText
             _ui = SynchronizationContext.Current;
             _stopRequested = false;
             _stopReason = null;
-            _frames = 0;
             _recording = true;
             try
             {
@@ -100,7 +98,6 @@ namespace CaptureToText
                             try
                             {
                                 foreach (IScreenVideoWriter w in writers) w.AddFrame(frame);
-                                _frames++;
                             }
                             catch (IOException) when (writers[0].LimitReached || writers[1].LimitReached)
                             {
@@ -139,14 +136,15 @@ namespace CaptureToText
             _thread = null;
             try { if (_border != null) { _border.Close(); _border.Dispose(); } } catch { }
             _border = null;
-            string message = string.Format(I18n.T("record_saved_dual"), LastOutputPath, _frames, LastLosslessPath);
+            int frames = _writers[1].FrameCount;
+            string message = string.Format(I18n.T("record_saved_dual"), LastOutputPath, frames, LastLosslessPath);
             if (_stopReason != null) message = _stopReason + "\n" + message;
             Program.Log("record stop: " + message.Replace("\n", " | "));
             NotifyMain(message);
             try
             {
                 if (Application.MessageLoop)
-                    new SaveToastForm(LastOutputPath, string.Format(I18n.T("record_saved"), "", _frames).Trim(), 5000, true).Show();
+                    new SaveToastForm(LastOutputPath, string.Format(I18n.T("record_saved"), "", frames).Trim(), 5000, true).Show();
             }
             catch { }
         }
