@@ -38,7 +38,7 @@ namespace CaptureToText
         {
             string folder = AppSettings.GetSaveFolder();
             Directory.CreateDirectory(folder);
-            Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
+            ShareService.OpenShell(folder);
         }
 
         public static bool BrowseAndSetSaveFolder(IWin32Window owner)
@@ -122,7 +122,7 @@ namespace CaptureToText
                         string f = (box.Text ?? "").Trim();
                         if (string.IsNullOrEmpty(f)) f = AppSettings.GetSaveFolder();
                         Directory.CreateDirectory(f);
-                        Process.Start(new ProcessStartInfo { FileName = f, UseShellExecute = true });
+                        ShareService.OpenShell(f);
                     }
                     catch (Exception ex)
                     {

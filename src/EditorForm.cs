@@ -126,7 +126,7 @@ namespace CaptureToText
 
         private void Copy()
         {
-            try { Clipboard.SetImage(_image); _status.Text = I18n.T("editor_copied"); }
+            try { Clipboard.SetImage(new Bitmap(_image)); _status.Text = I18n.T("editor_copied"); }
             catch (Exception ex) { _status.Text = ex.Message; }
         }
     }

@@ -270,7 +270,7 @@ internal sealed partial class LightshotOverlayForm : Form
         using Bitmap output = new(_canvas!.Width, _canvas.Height, PixelFormat.Format24bppRgb);
         using Graphics g = Graphics.FromImage(output);
         g.DrawImageUnscaled(_canvas, 0, 0);
-        Clipboard.SetImage(output);
+        Clipboard.SetImage(new Bitmap(output));
         Finish("Copied selected image");
     }
 
@@ -421,7 +421,7 @@ internal sealed partial class LightshotOverlayForm : Form
     private void Print() => CompleteExternal("Print", () => { ShareService.Print(_canvas!); return ""; });
     private void OpenUrl(string url, string name)
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true }); }
+        try { ShareService.OpenShell(url); }
         catch (Exception ex) { MessageBox.Show(this, ex.Message, name, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
     private void Ocr() => OpenOcrEditWindow();

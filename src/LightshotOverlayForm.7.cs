@@ -197,7 +197,7 @@ namespace CaptureToText
                 if (!string.IsNullOrEmpty(d))
                 {
                     Directory.CreateDirectory(d);
-                    Process.Start(new ProcessStartInfo { FileName = d, UseShellExecute = true });
+                    ShareService.OpenShell(d);
                 }
             }
             catch (Exception ex) { Program.Log("history: " + ex.Message); }

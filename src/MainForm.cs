@@ -185,7 +185,7 @@ namespace CaptureToText
             {
                 if (AppSettings.AutoCopyImage)
                 {
-                    try { Clipboard.SetImage(bmp); } catch (Exception ex) { Program.Log("auto copy: " + ex.Message); }
+                    try { Clipboard.SetImage(new Bitmap(bmp)); } catch (Exception ex) { Program.Log("auto copy: " + ex.Message); }
                 }
                 if (AppSettings.AutoOcr)
                 {

@@ -397,7 +397,7 @@ namespace CaptureToText
             try
             {
                 Directory.CreateDirectory(path);
-                Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+                ShareService.OpenShell(path);
             }
             catch (Exception ex)
             {

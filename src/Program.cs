@@ -119,7 +119,7 @@ namespace CaptureToText
             {
                 using (Image img = Image.FromFile(path))
                 using (var bmp = new Bitmap(img))
-                    Clipboard.SetImage(bmp);
+                    Clipboard.SetImage(new Bitmap(bmp));
             }
             catch { }
 
@@ -666,7 +666,7 @@ namespace CaptureToText
                 {
                     string d = AppSettings.GetSaveFolder();
                     Directory.CreateDirectory(d);
-                    Process.Start(new ProcessStartInfo { FileName = d, UseShellExecute = true });
+                    ShareService.OpenShell(d);
                 }
             }
             catch { }

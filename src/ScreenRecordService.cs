@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -37,7 +39,7 @@ namespace CaptureToText
             string stamp = "record-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             string mjpegPath = Path.Combine(folder, stamp + ".avi");
             string losslessPath = Path.Combine(folder, stamp + "-lossless.avi");
-            int fps = RecordBudget.DefaultFps;
+            int fps = MeasureFps(screenRect);
             IScreenVideoWriter[] writers = new IScreenVideoWriter[2];
             try
             {
@@ -80,24 +82,46 @@ namespace CaptureToText
             Finish();
         }
 
+        /// <summary>Frames a second that this machine keeps up with for the region: one capture and both encodings timed (after a first, warming round), with room to spare.</summary>
+        private static int MeasureFps(Rectangle region)
+        {
+            long ms = 0;
+            for (int round = 0; round < 2; round++)
+            {
+                Stopwatch clock = Stopwatch.StartNew();
+                using (Bitmap frame = CaptureService.CaptureRectDesktop(region))
+                using (MemoryStream encoded = new MemoryStream())
+                {
+                    if (frame == null) return RecordBudget.DefaultFps;
+                    frame.Save(encoded, ImageFormat.Jpeg);
+                    frame.Save(encoded, ImageFormat.Png);
+                }
+                ms = clock.ElapsedMilliseconds;
+            }
+            Program.Log("record rate: one frame " + ms + " ms");
+            return (int)Math.Max(1, Math.Min(RecordBudget.DefaultFps, 1000 / (ms * 3 / 2 + 1)));
+        }
+
         private static void RecordLoop(Rectangle region, int fps, int minutes)
         {
             IScreenVideoWriter[] writers = _writers;
-            int interval = 1000 / fps;
-            long deadline = minutes > 0 ? Environment.TickCount + minutes * 60000L : long.MaxValue;
+            Stopwatch clock = Stopwatch.StartNew();
+            long deadline = minutes > 0 ? minutes * 60000L : long.MaxValue;
             try
             {
                 while (!_stopRequested)
                 {
-                    int t0 = Environment.TickCount;
-                    if (t0 >= deadline) { _stopReason = string.Format(I18n.T("record_time_limit"), minutes); break; }
+                    if (clock.ElapsedMilliseconds >= deadline) { _stopReason = string.Format(I18n.T("record_time_limit"), minutes); break; }
                     using (Bitmap frame = CaptureService.CaptureRectDesktop(region))
                     {
                         if (frame != null)
                         {
                             try
                             {
-                                foreach (IScreenVideoWriter w in writers) w.AddFrame(frame);
+                                /* The frame stands for every interval that has come since the last one, so the file lasts as long as the recording. */
+                                long due = clock.ElapsedMilliseconds * fps / 1000 + 1;
+                                do foreach (IScreenVideoWriter w in writers) w.AddFrame(frame);
+                                while (writers[1].FrameCount < due);
                             }
                             catch (IOException) when (writers[0].LimitReached || writers[1].LimitReached)
                             {
@@ -106,8 +130,8 @@ namespace CaptureToText
                             }
                         }
                     }
-                    int sleep = interval - (Environment.TickCount - t0);
-                    if (sleep > 0) Thread.Sleep(sleep);
+                    long sleep = writers[1].FrameCount * 1000L / fps - clock.ElapsedMilliseconds;
+                    if (sleep > 0) Thread.Sleep((int)sleep);
                 }
             }
             catch (Exception ex)

@@ -42,6 +42,14 @@ namespace CaptureToText.Tests
             return total;
         }
 
+        /// <summary>How long the AVI plays: its frames over the rate in its stream header (dwRate / dwScale).</summary>
+        internal static double AviSeconds(string path)
+        {
+            byte[] d = File.ReadAllBytes(path);
+            int strh = IndexOf(d, "strh");
+            return AviFrames(path) * (double)BitConverter.ToInt32(d, strh + 8 + 20) / BitConverter.ToInt32(d, strh + 8 + 24);
+        }
+
         private static int IndexOf(byte[] d, string fourcc)
         {
             byte[] f = Encoding.ASCII.GetBytes(fourcc);
@@ -51,19 +59,23 @@ namespace CaptureToText.Tests
         }
 
         [Fact]
-        public void StartStopWritesTwoConsistentAvisAndRefusesASecondStart()
+        public void StartStopWritesTwoConsistentAvisThatLastTheRecordingAndRefusesASecondStart()
         {
             using (CaptureTests.ShowColourWindow(new Rectangle(400, 300, 160, 120), Color.Orange))
             {
-                ScreenRecordService.StartRegion(null, new Rectangle(410, 310, 101, 80));
+                ScreenRecordService.StartRegion(null, new Rectangle(0, 0, 1600, 900));
+                System.Diagnostics.Stopwatch ran = System.Diagnostics.Stopwatch.StartNew();
                 Assert.True(ScreenRecordService.IsRecording);
                 Assert.Throws<InvalidOperationException>(() => ScreenRecordService.StartRegion(null, new Rectangle(0, 0, 50, 50)));
-                Thread.Sleep(1500);
+                Thread.Sleep(2500);
                 ScreenRecordService.Stop();
+                double seconds = ran.Elapsed.TotalSeconds;
                 Assert.False(ScreenRecordService.IsRecording);
                 int frames = AviFrames(ScreenRecordService.LastOutputPath);
                 Assert.True(frames > 2);
                 Assert.Equal(frames, AviFrames(ScreenRecordService.LastLosslessPath));
+                Assert.InRange(AviSeconds(ScreenRecordService.LastOutputPath), seconds - 0.5, seconds + 0.5);
+                Assert.InRange(AviSeconds(ScreenRecordService.LastLosslessPath), seconds - 0.5, seconds + 0.5);
             }
             Assert.Throws<InvalidOperationException>(() => ScreenRecordService.StartRegion(null, new Rectangle(0, 0, 15, 100)));
         }
