@@ -130,7 +130,9 @@ namespace CaptureToText
                             }
                         }
                     }
-                    long sleep = writers[1].FrameCount * 1000L / fps - clock.ElapsedMilliseconds;
+                    /* Until the next frame's slot, also when the capture gave no frame. */
+                    long now = clock.ElapsedMilliseconds;
+                    long sleep = Math.Max(writers[1].FrameCount, now * fps / 1000 + 1) * 1000 / fps - now;
                     if (sleep > 0) Thread.Sleep((int)sleep);
                 }
             }
