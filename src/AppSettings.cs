@@ -168,7 +168,7 @@ namespace CaptureToText
                         case "HotkeyProduct": HotkeyProduct = v; break;
                         case "SaveFolder": SaveFolder = v; break;
                         case "ImageFormat": ImageFormat = v; break;
-                        case "JpgQuality": int.TryParse(v, out JpgQuality); break;
+                        case "JpgQuality": if (int.TryParse(v, out int jq)) JpgQuality = jq; break;
                         case "TopMostEditor": TopMostEditor = v == "1"; break;
                         case "ShowBalloon": ShowBalloon = v == "1"; break;
                         case "EnableUpload": EnableUpload = v == "1"; break;

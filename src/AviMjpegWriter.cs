@@ -147,7 +147,7 @@ namespace CaptureToText
                     ImageCodecInfo jpegCodec = GetJpegEncoder();
                     if (jpegCodec != null)
                     {
-                        EncoderParameters ep = new EncoderParameters(1);
+                        using EncoderParameters ep = new EncoderParameters(1);
                         ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 88L);
                         flat.Save(ms, jpegCodec, ep);
                     }

@@ -119,11 +119,13 @@ namespace CaptureToText
             {
                 if (_selectCross != null && _selectCross != Cursors.Default)
                 {
+                    Native.DestroyIcon(_selectCross.Handle);
                     _selectCross.Dispose();
                     _selectCross = null;
                 }
                 if (_drawCross != null && _drawCross != Cursors.Default && !object.ReferenceEquals(_drawCross, _selectCross))
                 {
+                    Native.DestroyIcon(_drawCross.Handle);
                     _drawCross.Dispose();
                     _drawCross = null;
                 }

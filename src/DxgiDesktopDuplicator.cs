@@ -167,6 +167,8 @@ namespace CaptureToText
                                 output.GetDesc(out desc);
                                 var c = desc.DesktopCoordinates;
                                 if (vx < c.Left || vx >= c.Right || vy < c.Top || vy >= c.Bottom) continue;
+                                // A rotated output duplicates in its unrotated size: leave it to the GDI path.
+                                if (desc.Rotation > 1) continue;
 
                                 IntPtr dev, ctx; int fl;
                                 hr = D3D11CreateDevice(pa, 0, IntPtr.Zero,
@@ -194,7 +196,7 @@ namespace CaptureToText
                                 _device = dev; _context = ctx; _duplication = dup;
                                 _outLeft = c.Left; _outTop = c.Top;
                                 _outWidth = c.Right - c.Left; _outHeight = c.Bottom - c.Top;
-                                CreateStaging();
+                                try { CreateStaging(); } catch { Dispose(); throw; }
                                 return true;
                             }
                             finally { Marshal.Release(po); }

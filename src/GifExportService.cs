@@ -401,6 +401,7 @@ namespace CaptureToText
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return;
+                    p.BeginErrorReadLine();
                     p.WaitForExit(90000);
                     if (p.ExitCode == 0 && File.Exists(tmp) && new FileInfo(tmp).Length > 1000)
                     {
@@ -459,6 +460,7 @@ namespace CaptureToText
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return null;
+                    p.BeginErrorReadLine();
                     p.WaitForExit(120000);
                     if (p.ExitCode == 0 && File.Exists(gif))
                     {

@@ -38,6 +38,7 @@ namespace CaptureToText
                     preset.Fps)
             };
             Controls.Add(_lbl);
+            Disposed += delegate { _lbl.Font.Dispose(); };
         }
 
         protected override bool ShowWithoutActivation

@@ -152,7 +152,7 @@ namespace CaptureToText
                 Margin = Padding.Empty,
                 Padding = Padding.Empty
             };
-            p.SizeChanged += delegate
+            EventHandler round = delegate
             {
                 try
                 {
@@ -173,6 +173,8 @@ namespace CaptureToText
                 {
                 }
             };
+            p.SizeChanged += round;
+            round(p, EventArgs.Empty);
             return p;
         }
 
@@ -1082,7 +1084,8 @@ namespace CaptureToText
                 {
                     if (_tips != null && _toolRail != null)
                     {
-                        _tips.SetToolTip(_toolRail, next == 0 ? I18n.T("tip_product_clarity") : I18n.T("tip_product_clarity") + " (" + next + "/3)");
+                        foreach (Control c in _toolRail.Controls[0].Controls)
+                            if ("light".Equals(c.Tag)) _tips.SetToolTip(c, next == 0 ? I18n.T("tip_product_clarity") : I18n.T("tip_product_clarity") + " (" + next + "/3)");
                     }
                 }
                 catch

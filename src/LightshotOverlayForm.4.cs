@@ -55,7 +55,10 @@ namespace CaptureToText
                         if (_extractStatus != null)
                             _extractStatus.Text = I18n.T("textract_copied") + " (" + t.Length + ")";
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, ex.Message, I18n.T("textract_title"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
                 });
                 menu.Items.Add(I18n.T("textract_copy_all"), null, (s, e) => CopyAllExtracted());
                 menu.Items.Add(I18n.T("textract_mask"), null, (s, e) => CopyMaskedPii());

@@ -615,6 +615,7 @@ internal sealed partial class LightshotOverlayForm : Form
 
         EnsureOpaqueChromeForMenus();
         ContextMenuStrip menu = GifPresetPickForm.BuildPresetMenu(preset => ActionGifOnCurrentSelection(preset));
+        Disposed += delegate { menu.Dispose(); };
         Control? holder = anchor ?? _actionBar ?? (Control)this;
         try
         {

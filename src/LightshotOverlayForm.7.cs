@@ -139,8 +139,8 @@ namespace CaptureToText
                         snap = (Bitmap)_canvas.Clone();
                 }
                 catch {}
-                string msg = ProductHandoffService.RunHandoff(null, snap, null);
-                if (snap != null) { try { snap.Dispose(); } catch {} }
+                string msg;
+                using (snap) msg = ProductHandoffService.RunHandoff(null, snap, null);
                 MessageBox.Show(this, msg, I18n.T("tray_f7_product_page"),
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
             }

@@ -274,6 +274,7 @@ namespace CaptureToText
             b.FlatAppearance.BorderColor = Color.FromArgb(120, 160, 220);
             b.FlatAppearance.BorderSize = 1;
             if (click != null) b.Click += delegate { click(); };
+            b.Disposed += delegate { btnFont.Dispose(); };
             try { _tips.SetToolTip(b, I18n.T("tip_textract")); } catch { }
             return b;
         }
@@ -315,6 +316,7 @@ namespace CaptureToText
                 _status.Text = I18n.T("textract_working");
                 Application.DoEvents();
                 string text = OcrService.RecognizeBitmap(_source);
+                int count = string.IsNullOrWhiteSpace(text) ? 0 : text.Length;
                 if (string.IsNullOrWhiteSpace(text))
                     text = I18n.T("textract_empty");
                 _box.Text = text;
@@ -330,11 +332,11 @@ namespace CaptureToText
                 if (AppSettings.OpenNotepadAfterOcr)
                 {
                     TextEditorService.SaveAndOpen(text);
-                    _status.Text = "OCR " + text.Length + " · " + I18n.T("status_notepad_opened");
+                    _status.Text = "OCR " + count + " · " + I18n.T("status_notepad_opened");
                 }
                 else
                 {
-                    _status.Text = "OCR " + text.Length + " · " + I18n.T("editor_textract_done_hint");
+                    _status.Text = "OCR " + count + " · " + I18n.T("editor_textract_done_hint");
                 }
                 try { _box.Focus(); } catch { }
             }

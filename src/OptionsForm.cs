@@ -1039,7 +1039,7 @@ namespace CaptureToText
             }
 
             AppSettings.ImageFormat = _format.SelectedIndex == 1 ? "jpg" : "png";
-            if (_uploadJpgQ != null)
+            if (_uploadJpgQ != null && (_jpgQ == null || (int)_jpgQ.Value == AppSettings.JpgQuality))
                 AppSettings.JpgQuality = (int)_uploadJpgQ.Value;
             else if (_jpgQ != null)
                 AppSettings.JpgQuality = (int)_jpgQ.Value;

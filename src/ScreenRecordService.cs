@@ -228,9 +228,11 @@ namespace CaptureToText
             big.MouseDown += delegate { _picked = screen; _done = true; };
             hint.MouseDown += delegate { _picked = screen; _done = true; };
             KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) _done = true; };
+            FormClosed += delegate { _done = true; };
+            Disposed += delegate { big.Font.Dispose(); };
         }
 
-        /// <summary>The screen clicked, or null on Esc.</summary>
+        /// <summary>The screen clicked, or null on Esc or a closed window.</summary>
         public static Screen Pick()
         {
             _picked = null;

@@ -120,6 +120,7 @@ namespace CaptureToText
                 f.AcceptButton = ok;
                 f.CancelButton = cancel;
                 f.Shown += (s, e) => { try { input.Focus(); input.SelectAll(); } catch { } };
+                f.Disposed += (s, e) => { uf.Dispose(); foreach (RadioButton r in rb) r.Font.Dispose(); };
 
                 DialogResult r2;
                 try { r2 = f.ShowDialog(owner); }

@@ -86,7 +86,7 @@ namespace CaptureToText
             psi.FileName = "notepad.exe";
             psi.Arguments = "\"" + path + "\"";
             psi.UseShellExecute = true;
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
     }
 }

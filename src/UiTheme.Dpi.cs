@@ -168,7 +168,8 @@ namespace CaptureToText
 
         private static void SafeDisposeFont(Font oldF, Font keep)
         {
-            if (oldF == null || ReferenceEquals(oldF, keep)) return;
+            // A usable font may still be set on live controls: leave it to the GC.
+            if (oldF == null || ReferenceEquals(oldF, keep) || IsFontUsable(oldF)) return;
             try { if (ReferenceEquals(oldF, SystemFonts.DefaultFont) || ReferenceEquals(oldF, SystemFonts.MessageBoxFont) || ReferenceEquals(oldF, SystemFonts.MenuFont)) return; } catch { }
             try { oldF.Dispose(); } catch { }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace CaptureToText.Tests
@@ -78,6 +79,25 @@ namespace CaptureToText.Tests
                 Assert.InRange(AviSeconds(ScreenRecordService.LastLosslessPath), seconds - 0.5, seconds + 0.5);
             }
             Assert.Throws<InvalidOperationException>(() => ScreenRecordService.StartRegion(null, new Rectangle(0, 0, 15, 100)));
+        }
+
+        [Fact]
+        public void ClosingThePickerWindowCancelsThePick()
+        {
+            FieldInfo done = typeof(MonitorPickForm).GetField("_done", BindingFlags.NonPublic | BindingFlags.Static);
+            System.Windows.Forms.Timer close = new System.Windows.Forms.Timer { Interval = 300 };
+            close.Tick += delegate
+            {
+                close.Stop();
+                foreach (Form f in Application.OpenForms)
+                    if (f is MonitorPickForm) { f.Close(); break; }
+            };
+            close.Start();
+            System.Diagnostics.Stopwatch ran = System.Diagnostics.Stopwatch.StartNew();
+            using (new System.Threading.Timer(_ => done.SetValue(null, true), null, 5000, Timeout.Infinite))
+                Assert.Null(MonitorPickForm.Pick());
+            Assert.True(ran.ElapsedMilliseconds < 5000);
+            close.Dispose();
         }
 
         [Fact]

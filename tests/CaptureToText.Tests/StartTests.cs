@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -31,6 +32,30 @@ namespace CaptureToText.Tests
             Assert.Equal(77, AppSettings.JpgQuality);
             Assert.Equal("Ctrl+Alt+G", AppSettings.HotkeyGif);
             Assert.Equal(savedFolder, AppSettings.SaveFolder);
+        }
+
+        [Fact]
+        public void OptionsKeepsTheJpgQualityBoxTheUserChanged()
+        {
+            foreach (string box in new[] { "_jpgQ", "_uploadJpgQ" })
+                using (OptionsForm f = new OptionsForm())
+                {
+                    AppSettings.JpgQuality = 90;
+                    ((NumericUpDown)typeof(OptionsForm).GetField(box, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Value = 55;
+                    Assert.True((bool)typeof(OptionsForm).GetMethod("ApplySettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null));
+                    Assert.Equal(55, AppSettings.JpgQuality);
+                }
+        }
+
+        [Fact]
+        public void ReloadingTheThemeLeavesTheFontsOfLiveControlsUsable()
+        {
+            using (Label label = new Label { Font = UiTheme.Ui })
+            {
+                UiTheme.ReloadFromSettings();
+                Assert.True(UiTheme.IsFontUsable(label.Font));
+                Assert.True(UiTheme.IsFontUsable(UiTheme.Ui));
+            }
         }
 
         [Theory]
