@@ -401,7 +401,6 @@ namespace CaptureToText
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return;
-                    p.BeginErrorReadLine();
                     p.WaitForExit(90000);
                     if (p.ExitCode == 0 && File.Exists(tmp) && new FileInfo(tmp).Length > 1000)
                     {
