@@ -38,13 +38,15 @@ namespace CaptureToText.Tests
         public void OptionsKeepsTheJpgQualityBoxTheUserChanged()
         {
             foreach (string box in new[] { "_jpgQ", "_uploadJpgQ" })
+            {
+                AppSettings.JpgQuality = 90;
                 using (OptionsForm f = new OptionsForm())
                 {
-                    AppSettings.JpgQuality = 90;
                     ((NumericUpDown)typeof(OptionsForm).GetField(box, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).Value = 55;
                     Assert.True((bool)typeof(OptionsForm).GetMethod("ApplySettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null));
                     Assert.Equal(55, AppSettings.JpgQuality);
                 }
+            }
         }
 
         [Fact]
