@@ -52,10 +52,10 @@ namespace CaptureToText
         public static int ActionBtnH { get { return Fixed(ActionBtnHDesign); } }
         public static int IconPx { get { return Fixed(IconPxDesign); } }
         public static int RailW { get { return Fixed(RailWDesign); } }
-        public static int MenuBarPadV { get { return Fixed(6); } }
+        public static int MenuBarPadV { get { return Fixed(MenuBarPadVDesign); } }
         public static int BtnMinW { get { return Fixed(BtnMinWDesign); } }
-        public static int MenuPadX { get { return Fixed(8); } }
-        public static int MenuMargin { get { return Fixed(2); } }
+        public static int MenuPadX { get { return Fixed(MenuPadXDesign); } }
+        public static int MenuMargin { get { return Fixed(MenuMarginDesign); } }
 
         private static int Fixed(int design)
         {
