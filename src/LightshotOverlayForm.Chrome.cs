@@ -516,11 +516,11 @@ namespace CaptureToText
             int pad = b <= 26 ? 2 : 3;
             int count = 15;
             // Portrait captures are narrow: stack icons vertically so the rail does not stick out left/right.
-            bool horizontal = count > MenuInsetInside
+            bool horizontal = count > 10
                 || (_selection.Height > 0 && _selection.Height < count * (b + 2));
             if (_selection.Height <= 0)
             {
-                horizontal = count > ChromeRadius;
+                horizontal = count > 12;
             }
 
             int columns = horizontal ? 2 : 1;

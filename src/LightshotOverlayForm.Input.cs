@@ -649,11 +649,11 @@ namespace CaptureToText
                 && _tool != DrawTool.Text && _tool != DrawTool.Number)
             {
                 Rectangle dirty = Normalize(_start, _drawPreview);
-                dirty.Inflate(_thickness + ChromeRadius, _thickness + ChromeRadius);
+                dirty.Inflate(_thickness + 12, _thickness + 12);
                 _last = e.Location;
                 _drawPreview = e.Location;
                 Rectangle next = Normalize(_start, _drawPreview);
-                next.Inflate(_thickness + ChromeRadius, _thickness + ChromeRadius);
+                next.Inflate(_thickness + 12, _thickness + 12);
                 Invalidate(Rectangle.Union(dirty, next));
             }
             else if (IsExtractMode && _ocr != null)

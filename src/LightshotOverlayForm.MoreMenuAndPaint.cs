@@ -96,7 +96,7 @@ namespace CaptureToText
                 using (Bitmap snap = (Bitmap)_canvas.Clone())
                 {
                     Opacity = 0;
-                    string msg = ProductHandoffService.RunSplitHandoff(null, snap, MenuInsetInside);
+                    string msg = ProductHandoffService.RunSplitHandoff(null, snap, 10);
                     Finish("Product split " + msg);
                 }
             }
@@ -116,7 +116,7 @@ namespace CaptureToText
                     o.Title = I18n.T("tray_product_split_file");
                     o.Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif|All|*.*";
                     if (o.ShowDialog(this) != DialogResult.OK) return;
-                    string msg = ProductHandoffService.RunSplitFromFile(null, o.FileName, MenuInsetInside);
+                    string msg = ProductHandoffService.RunSplitFromFile(null, o.FileName, 10);
                     MessageBox.Show(this, msg, I18n.T("tray_product_split_file"),
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -724,7 +724,7 @@ namespace CaptureToText
             foreach (int i in showIdx)
             {
                 Point hp = pts[i];
-                Rectangle r = new Rectangle(hp.X - 6, hp.Y - 6, ChromeRadius, ChromeRadius);
+                Rectangle r = new Rectangle(hp.X - 6, hp.Y - 6, 12, 12);
                 g.FillRectangle(_handleBrush, r);
                 g.DrawRectangle(_handlePen, r);
             }
@@ -763,7 +763,7 @@ namespace CaptureToText
             if (y < 0) y = _selection.Top + 6;
             if (_gifRecording)
             {
-                using (SolidBrush recBg = new SolidBrush(Color.FromArgb(230, 40, ChromeRadius, ChromeRadius)))
+                using (SolidBrush recBg = new SolidBrush(Color.FromArgb(230, 40, 12, 12)))
                 using (SolidBrush recFg = new SolidBrush(Color.FromArgb(255, 255, 80, 80)))
                 {
                     g.FillRectangle(recBg, x, y, size.Width + 10, size.Height + 4);
@@ -799,7 +799,7 @@ namespace CaptureToText
             Point[] pts = HandlePoints();
             for (int i = 0; i < pts.Length; i++)
             {
-                Rectangle r = new Rectangle(pts[i].X - MenuInsetInside, pts[i].Y - MenuInsetInside, 20, 20);
+                Rectangle r = new Rectangle(pts[i].X - 10, pts[i].Y - 10, 20, 20);
                 if (r.Contains(point)) return i;
             }
             if (_selection.Width < 2 || _selection.Height < 2) return -1;
