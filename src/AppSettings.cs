@@ -321,8 +321,7 @@ namespace CaptureToText
             // 1) %LocalAppData%\CaptureToText\captures
             try
             {
-                string p = Path.Combine(Program.AppDataDir, "captures");
-                return p;
+                return Path.Combine(Program.AppDataDir, "captures");
             }
             catch { }
             // 2) Shell Pictures

@@ -608,7 +608,7 @@ namespace CaptureToText
                 }
                 finally
                 {
-                    if (ep != null) ((IDisposable)ep).Dispose();
+                    if (ep != null) ep.Dispose();
                 }
             }
             catch (Exception ex)

@@ -77,7 +77,7 @@ namespace CaptureToText
         {
             if (IsEmpty) return "";
             string key = Key == Keys.PrintScreen ? "PrintScreen"
-                : (Key >= Keys.D0 && Key <= Keys.D9) ? ((int)(Key - Keys.D0)).ToString()
+                : (Key >= Keys.D0 && Key <= Keys.D9) ? (Key - Keys.D0).ToString()
                 : Key.ToString();
             return (Ctrl ? "Ctrl+" : "") + (Alt ? "Alt+" : "") + (Shift ? "Shift+" : "") + (Win ? "Win+" : "") + key;
         }

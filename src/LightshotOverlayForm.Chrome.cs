@@ -57,16 +57,12 @@ namespace CaptureToText
                 try { EnsureMenus(); }
                 catch
                 {
-                    Action reopen = null;
-                    if (reopen == null)
+                    Action reopen = delegate
                     {
-                        reopen = delegate
-                        {
-                            try { EnsureMenus(); } catch { }
-                        };
-                    }
+                        try { EnsureMenus(); } catch { }
+                    };
 
-                    BeginInvoke((Delegate)reopen);
+                    BeginInvoke(reopen);
                 }
             }
         }
@@ -751,22 +747,18 @@ namespace CaptureToText
                     {
                         if (IsHandleCreated)
                         {
-                            Action cleanup = null;
-                            if (cleanup == null)
+                            Action cleanup = delegate
                             {
-                                cleanup = delegate
+                                try
                                 {
-                                    try
-                                    {
-                                        if (captured != null && !captured.IsDisposed) captured.Dispose();
-                                    }
-                                    catch
-                                    {
-                                    }
-                                };
-                            }
+                                    if (captured != null && !captured.IsDisposed) captured.Dispose();
+                                }
+                                catch
+                                {
+                                }
+                            };
 
-                            BeginInvoke((Delegate)cleanup);
+                            BeginInvoke(cleanup);
                         }
                         else
                         {

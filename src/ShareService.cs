@@ -103,7 +103,7 @@ namespace CaptureToText
                     using (Bitmap flat = new Bitmap(bmp.Width, bmp.Height, PixelFormat.Format24bppRgb))
                     {
                         using (Graphics g = Graphics.FromImage(flat)) { g.Clear(Color.White); g.DrawImage(bmp, 0, 0, bmp.Width, bmp.Height); }
-                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)AppSettings.JpgQuality);
+                        ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, AppSettings.JpgQuality);
                         flat.Save(ms, codec, ep);
                     }
                 }
