@@ -224,7 +224,7 @@ namespace CaptureToText
     /// <summary>Estimate recording size before start.</summary>
     static class RecordBudget
     {
-        public const long AviSafeBytes = 1800L * 1024 * 1024;
+        public const long AviSafeBytes = AviMjpegWriter.MaxSafeBytes;
         public const int DefaultFps = 60;
         public const int MinMinutes = 0;
         public const int MaxMinutes = 180;
