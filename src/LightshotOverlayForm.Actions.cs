@@ -649,7 +649,7 @@ internal sealed partial class LightshotOverlayForm : Form
         }
         try
         {
-            // G1: 밝은 LIVE underlayBmp만으로 프레임 — step2/3 스킨 무관
+            // 밝은 LIVE underlayBmp만으로 프레임 — 스킨 무관
             try { _toolChrome?.HideChrome(); } catch { }
             try { _actionChrome?.HideChrome(); } catch { }
             try { HideEditSurface(); } catch { }
